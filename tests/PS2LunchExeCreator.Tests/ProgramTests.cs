@@ -18,17 +18,17 @@ namespace PS2LunchExeCreator.Tests {
       return d.FullName;
     }
 
-    static string Mono(string workDir, string args, out string stdout) {
+    static int Mono(string workDir, string args, out string stdout) {
       var psi = new ProcessStartInfo("mono", args) { WorkingDirectory = workDir, UseShellExecute = false, RedirectStandardOutput = true };
       psi.EnvironmentVariables["SystemRoot"] = Path.Combine(Repo, "stubs");
       psi.EnvironmentVariables["MONO_IOMAP"] = "all";
       var p = Process.Start(psi);
       stdout = p.StandardOutput.ReadToEnd();
       p.WaitForExit();
-      return p.ExitCode.ToString();
+      return p.ExitCode;
     }
 
-    string RunTool(string list) {
+    int RunTool(string list) {
       Directory.CreateDirectory(dir);
       if (list != null) File.WriteAllText(Path.Combine(dir, "PS2LunchCompileList.txt"), list);
       string output;
@@ -60,7 +60,7 @@ namespace PS2LunchExeCreator.Tests {
 
     [Fact]
     public void MakesALauncherPerLineAndCleansUp() {
-      Assert.Equal("0", RunTool("Game/One\t-x\t\nQuoted\t-file \"a b.iso\"\t\n"));
+      Assert.Equal(0, RunTool("Game/One\t-x\t\nQuoted\t-file \"a b.iso\"\t\n"));
       Assert.True(File.Exists(Exe("Game_One")));
       Assert.True(File.Exists(Exe("Quoted")));
       foreach (var left in new[] { "PS2LunchCompileList.txt", "x.cs", "x.ico" })
@@ -72,7 +72,7 @@ namespace PS2LunchExeCreator.Tests {
       RunTool("Run\t-game x.iso -fast\t\n");
       File.Copy(Path.Combine(Repo, "stubs", "PS2Lunch.exe"), Path.Combine(dir, "PS2Lunch.exe"));
       string stdout;
-      Assert.Equal("0", Mono(Path.GetTempPath(), "\"" + Exe("Run") + "\"", out stdout));
+      Assert.Equal(0, Mono(Path.GetTempPath(), "\"" + Exe("Run") + "\"", out stdout));
       Assert.Equal("-game x.iso -fast\n", stdout);
     }
 
@@ -82,7 +82,7 @@ namespace PS2LunchExeCreator.Tests {
       Image("wide1.png", 400, 300, Color.Red);
       Image("wide2.png", 400, 300, Color.Blue);
       Image("tall.png", 300, 400, Color.Lime);
-      Assert.Equal("0", RunTool("Wide\t-w\twide\nTall\t-t\ttall\n"));
+      Assert.Equal(0, RunTool("Wide\t-w\twide\nTall\t-t\ttall\n"));
       using (var wide = Icon256("Wide")) {
         Assert.Equal(256, wide.Width);
         Assert.Equal(Color.Red.ToArgb(), wide.GetPixel(128, 128).ToArgb());
@@ -100,14 +100,14 @@ namespace PS2LunchExeCreator.Tests {
     public void DefaultIconWhenNoCatalogueImageMatches() {
       Directory.CreateDirectory(Path.Combine(dir, "ImageCatalogue"));
       File.WriteAllText(Path.Combine(dir, "ImageCatalogue", "notes.txt"), "not an image");
-      Assert.Equal("0", RunTool("Plain\t-p\t\nNotes\t-n\tnotes\n"));
+      Assert.Equal(0, RunTool("Plain\t-p\t\nNotes\t-n\tnotes\n"));
       Assert.Null(Icon256("Plain"));
       Assert.Null(Icon256("Notes"));
     }
 
     [Fact]
     public void NoListMakesNothing() {
-      Assert.Equal("0", RunTool(null));
+      Assert.Equal(0, RunTool(null));
       Assert.False(Directory.Exists(Path.Combine(dir, "ExeFolder")));
     }
   }
