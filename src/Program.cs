@@ -30,8 +30,9 @@ namespace PS2LunchExeCreator {
         string line;
         while ((line = sr.ReadLine()) != null) {
           // Column 0 is the output name, column 1 the launcher arguments and column 2 the image
-          // name prefix. A line with fewer than three tab-separated columns throws here or below.
+          // name prefix. A line with fewer than three tab-separated columns is skipped.
           var compileInformation = line.Split('\t');
+          if (compileInformation.Length < 3) continue;
           var sw = new StreamWriter("x.cs", false);
           // Characters invalid in file names become '_' so the name can be used in /out:.
           for (int i = 0; i < invalids.Length; i++) {
@@ -115,10 +116,13 @@ namespace PS2LunchExeCreator {
             newImage32x32.Save(ms32, System.Drawing.Imaging.ImageFormat.Bmp);
             newImage24x24.Save(ms24, System.Drawing.Imaging.ImageFormat.Bmp);
             newImage16x16.Save(ms16, System.Drawing.Imaging.ImageFormat.Bmp);
+            imagebmp.Dispose();
+            new256.Dispose(); new128.Dispose(); new96.Dispose(); new48.Dispose(); new32.Dispose(); new24.Dispose(); new16.Dispose();
+            newImage256x256.Dispose(); newImage128x128.Dispose(); newImage96x96.Dispose(); newImage48x48.Dispose(); newImage32x32.Dispose(); newImage24x24.Dispose(); newImage16x16.Dispose();
             // Each BMP entry is 40 header bytes plus width*height*4 pixel bytes plus an AND mask.
             // For 16x16: 40 + 1024 = 1064, plus 64 mask bytes. The mask bytes are never written
             // and stay zero.
-            var iconContent = new byte[ms256.Length+1064+64+2344+96+4136+128+9256+288+36904+1152+65576+2048+6+112];
+            var iconContent = new byte[ms256.Length+1064+64+2344+96+4136+128+9256+384+36904+1152+65576+2048+6+112];
             var newContent = new byte[]{0,0,1,0,7,0,0,0,
                                         0,0,1,0,32,0,82,3,
                                         0,0,118,0,0,0,128,128,
@@ -126,7 +130,7 @@ namespace PS2LunchExeCreator {
                                         1,0,62,210,0,0,96,96,
                                         0,0,1,0,32,0,168,148,
                                         0,0,22,66,0,0,48,48,
-                                        0,0,1,0,32,0,72,37,
+                                        0,0,1,0,32,0,168,37,
                                         0,0,238,29,0,0,32,32,
                                         0,0,1,0,32,0,168,16,
                                         0,0,198,13,0,0,24,24,
@@ -146,14 +150,14 @@ namespace PS2LunchExeCreator {
             // 105798.
             Buffer.BlockCopy(ms96.ToArray(),14,iconContent,67742+ms256.ToArray().Length,ms96.ToArray().Length-14);
             Buffer.BlockCopy(ms48.ToArray(),14,iconContent,105798+ms256.ToArray().Length,ms48.ToArray().Length-14);
-            Buffer.BlockCopy(ms32.ToArray(),14,iconContent,115342+ms256.ToArray().Length,ms32.ToArray().Length-14);
-            Buffer.BlockCopy(ms24.ToArray(),14,iconContent,119606+ms256.ToArray().Length,ms24.ToArray().Length-14);
-            Buffer.BlockCopy(ms16.ToArray(),14,iconContent,122046+ms256.ToArray().Length,ms16.ToArray().Length-14);
+            Buffer.BlockCopy(ms32.ToArray(),14,iconContent,115438+ms256.ToArray().Length,ms32.ToArray().Length-14);
+            Buffer.BlockCopy(ms24.ToArray(),14,iconContent,119702+ms256.ToArray().Length,ms24.ToArray().Length-14);
+            Buffer.BlockCopy(ms16.ToArray(),14,iconContent,122142+ms256.ToArray().Length,ms16.ToArray().Length-14);
             // Byte 8 of each info header is the height. Icon entries store double the height to
             // cover the pixels plus the mask, so 16 becomes 32.
-            iconContent[122046+ms256.ToArray().Length+8] = 32;
-            iconContent[119606+ms256.ToArray().Length+8] = 48;
-            iconContent[115342+ms256.ToArray().Length+8] = 64;
+            iconContent[122142+ms256.ToArray().Length+8] = 32;
+            iconContent[119702+ms256.ToArray().Length+8] = 48;
+            iconContent[115438+ms256.ToArray().Length+8] = 64;
             iconContent[105798+ms256.ToArray().Length+8] = 96;
             iconContent[67742+ms256.ToArray().Length+8] = 192;
             // For 128, the doubled height of 256 does not fit in one byte, so it is written
@@ -172,11 +176,11 @@ namespace PS2LunchExeCreator {
             Buffer.BlockCopy(fileOffset,0,iconContent,50,4);
             fileOffset = BitConverter.GetBytes(105798+ms256.ToArray().Length);
             Buffer.BlockCopy(fileOffset,0,iconContent,66,4);
-            fileOffset = BitConverter.GetBytes(115342+ms256.ToArray().Length);
+            fileOffset = BitConverter.GetBytes(115438+ms256.ToArray().Length);
             Buffer.BlockCopy(fileOffset,0,iconContent,82,4);
-            fileOffset = BitConverter.GetBytes(119606+ms256.ToArray().Length);
+            fileOffset = BitConverter.GetBytes(119702+ms256.ToArray().Length);
             Buffer.BlockCopy(fileOffset,0,iconContent,98,4);
-            fileOffset = BitConverter.GetBytes(122046+ms256.ToArray().Length);
+            fileOffset = BitConverter.GetBytes(122142+ms256.ToArray().Length);
             Buffer.BlockCopy(fileOffset,0,iconContent,114,4);
             // Deletion is retried twice after one-second pauses, because the compiler may still
             // hold the previous icon. Failures are swallowed, and then CreateNew below throws if
