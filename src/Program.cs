@@ -13,12 +13,12 @@ namespace PS2LunchExeCreator {
       // quoted argument.
       string startCode = "using System;\nnamespace PS2LunchExe\n{\nclass Program\n{\nstatic void Main(string[] args)\n{\nString startDirectory=@\"" + Directory.GetCurrentDirectory() + "\";\nString arguments=\"\\\"\"+@\"";
       string endCode = "\"+\"\\\"\";\nSystem.IO.Directory.SetCurrentDirectory(startDirectory);\nSystem.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(startDirectory+@\"\\PS2Lunch.exe\", arguments);\npsInfo.CreateNoWindow = true;\npsInfo.UseShellExecute = false;\nSystem.Diagnostics.Process p = System.Diagnostics.Process.Start(psInfo);\np.WaitForExit();}\n}\n}\n";
-      string cscPath = Environment.GetEnvironmentVariable("SystemRoot") + "\\Microsoft.Net\\Framework";
+      string frameworkPath = Environment.GetEnvironmentVariable("SystemRoot") + "\\Microsoft.Net\\Framework";
       string inputPath = "PS2LunchCompileList.txt";
       string outputFolder = "ExeFolder";
       // Every csc.exe under the Framework folder is collected. After the case-insensitive sort the
       // last one is used, which is the one in the lexically greatest folder name.
-      string[] cscPathArray = Directory.GetFiles(cscPath,"csc.exe",SearchOption.AllDirectories);
+      string[] cscPathArray = Directory.GetFiles(frameworkPath,"csc.exe",SearchOption.AllDirectories);
       var comparer = StringComparer.OrdinalIgnoreCase;
       Array.Sort(cscPathArray,comparer);
       char[] invalids = Path.GetInvalidFileNameChars();
@@ -123,7 +123,7 @@ namespace PS2LunchExeCreator {
             // For 16x16: 40 + 1024 = 1064, plus 64 mask bytes. The mask bytes are never written
             // and stay zero.
             var iconContent = new byte[ms256.Length+1064+64+2344+96+4136+128+9256+384+36904+1152+65576+2048+6+112];
-            var newContent = new byte[]{0,0,1,0,7,0,0,0,
+            var iconHeader = new byte[]{0,0,1,0,7,0,0,0,
                                         0,0,1,0,32,0,82,3,
                                         0,0,118,0,0,0,128,128,
                                         0,0,1,0,32,0,40,8,
@@ -140,7 +140,7 @@ namespace PS2LunchExeCreator {
                                         0,0,118,0,0,0};
             // The ICO header is 6 bytes and each of the 7 directory entries is 16 bytes, so image
             // data starts at 6 + 7*16 = 118.
-            Buffer.BlockCopy(newContent,0,iconContent,0,newContent.Length);
+            Buffer.BlockCopy(iconHeader,0,iconContent,0,iconHeader.Length);
             Buffer.BlockCopy(ms256.ToArray(),0,iconContent,118,ms256.ToArray().Length);
             // Skipping 14 bytes drops the BMP file header, because an icon entry starts at the
             // info header.
@@ -164,10 +164,10 @@ namespace PS2LunchExeCreator {
             // little-endian as 0 then 1.
             iconContent[118+ms256.ToArray().Length+8] = 0;
             iconContent[118+ms256.ToArray().Length+9] = 1;
-            var fileSize = BitConverter.GetBytes(ms256.ToArray().Length);
+            var pngSize = BitConverter.GetBytes(ms256.ToArray().Length);
             // Offset 14 is the size field of directory entry 0 (6 + 8). Only the PNG entry's size
             // varies, so only that one is patched.
-            Buffer.BlockCopy(fileSize,0,iconContent,14,4);
+            Buffer.BlockCopy(pngSize,0,iconContent,14,4);
             var fileOffset = BitConverter.GetBytes(118+ms256.ToArray().Length);
             // Offset fields sit at 6 + 16*i + 12 for entry i. Entry 0's offset, 118, is already in
             // the table, so patching starts at entry 1 (offset 34).
